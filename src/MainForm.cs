@@ -177,7 +177,8 @@ namespace SuluMigrate
         {
             // Paths that do not exist are ignored and leave the previous choice in place.
             if (!File.Exists(path)) return;
-            bakPath = path;
+            // Kept as a full path: the steps run with appDir as their working folder.
+            bakPath = Path.GetFullPath(path);
             var fi = new FileInfo(path);
             // Size is shown in whole megabytes, truncated, so a 1.9 MB file shows 1 MB.
             lblFile.Text = fi.Name + "   " + (fi.Length / 1024 / 1024) + " MB";
