@@ -32,10 +32,15 @@ function migrate(raw, company) {
   const partners = rows('CLIENT').map((c) => ({
     code: c.CLIENTID, name: c.NAME, receivable: toCents(c.ARAMOUNT), payable: toCents(c.APAMOUNT),
   }));
+  // Detail lines are grouped by bill once, not searched again for every bill.
+  const linesByBill = new Map();
+  for (const d of rows('BILLDETAIL')) {
+    if (!linesByBill.has(d.BILLID)) linesByBill.set(d.BILLID, []);
+    linesByBill.get(d.BILLID).push({ goods: d.GOODSID, qty: number(d.AMOUNT), price: number(d.PRICE) });
+  }
   const bills = rows('BILL').map((b) => ({
     no: b.BILLID, type: b.BILLTYPE, date: b.BILLDATE, partner: b.CLIENTID, total: number(b.TOTAL),
-    lines: rows('BILLDETAIL').filter((d) => d.BILLID === b.BILLID)
-      .map((d) => ({ goods: d.GOODSID, qty: number(d.AMOUNT), price: number(d.PRICE) })),
+    lines: linesByBill.get(b.BILLID) || [],
   }));
   // Stock is summed per goods; a row whose goods is not among GOODS cannot be carried over.
   const known = new Set(goods.map((g) => g.code));
