@@ -294,7 +294,6 @@ namespace SuluMigrate
             // overwritten.
             string stamp = DateTime.Now.ToString("yyyyMMdd-HHmmss");
             outDir = Path.Combine(appDir, "out", stamp);
-            Directory.CreateDirectory(outDir);
 
             // Control values are read here on the UI thread, because the worker below must not
             // touch controls.
@@ -309,6 +308,8 @@ namespace SuluMigrate
             {
                 try
                 {
+                    // Created inside the try, so a folder that cannot be written ends the run as a failure.
+                    Directory.CreateDirectory(outDir);
                     // 若本地就是 .SDB 格式，先用内置解包器提取出标准 SQL 备份。
                     string bakToUse = bakPath;
                     if (bakMode && IsSdb(bakPath))

@@ -103,6 +103,23 @@ namespace SuluMigrate.Tests
             using (var host = new FormHost())
             {
                 host.On(() => host.Form.SetFile(Path.Combine("tests", "data", "SD11831N_Sample.bak")));
+
+                // A file where app/out should be: the output folder cannot be made, as in an application
+                // folder that is not writable. The run fails and gives the window back.
+                string outRoot = Path.Combine(Root, "app", "out"), kept = outRoot + ".kept";
+                if (Directory.Exists(outRoot)) Directory.Move(outRoot, kept);
+                File.WriteAllText(outRoot, "");
+                try
+                {
+                    host.Run();
+                    Assert.StartsWith("失败：", host.Text("lblStatus"));
+                }
+                finally
+                {
+                    File.Delete(outRoot);
+                    if (Directory.Exists(kept)) Directory.Move(kept, outRoot);
+                }
+
                 host.Run();
                 AssertSampleMigrated(host);
             }
