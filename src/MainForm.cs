@@ -303,6 +303,7 @@ namespace SuluMigrate
             string company = txtCompany.Text.Trim();
             string dbName = txtDbName.Text.Trim();
             bool bakMode = !useDb;
+            string bakFile = bakPath;
 
             Task.Run(() =>
             {
@@ -311,8 +312,8 @@ namespace SuluMigrate
                     // Created inside the try, so a folder that cannot be written ends the run as a failure.
                     Directory.CreateDirectory(outDir);
                     // 若本地就是 .SDB 格式，先用内置解包器提取出标准 SQL 备份。
-                    string bakToUse = bakPath;
-                    if (bakMode && IsSdb(bakPath))
+                    string bakToUse = bakFile;
+                    if (bakMode && IsSdb(bakFile))
                     {
                         SetStatusSafe("① 正在解包速达备份（.SDB）…");
                         AppendLogSafe("检测到速达自有备份格式 .SDB，先解包为标准 SQL 备份…");
@@ -320,7 +321,7 @@ namespace SuluMigrate
                         if (!File.Exists(ex)) throw new Exception("缺少解包组件：" + ex);
                         string extracted = null;
                         int exit0 = RunProc("powershell.exe",
-                            "-NoProfile -ExecutionPolicy Bypass -File \"" + ex + "\" -SdbFile \"" + bakPath + "\" -OutDir \"" + outDir + "\"",
+                            "-NoProfile -ExecutionPolicy Bypass -File \"" + ex + "\" -SdbFile \"" + bakFile + "\" -OutDir \"" + outDir + "\"",
                             delegate (string line)
                             {
                                 // Extractor protocol: LOG| lines go to the log, BAK| carries the
