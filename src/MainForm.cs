@@ -40,7 +40,7 @@ namespace SuluMigrate
             // 顶栏
             var top = new Panel { Dock = DockStyle.Top, Height = 66, BackColor = Color.White };
             // The separator is drawn on the last pixel row of the 66-pixel-high panel.
-            top.Paint += (s, e) => e.Graphics.DrawLine(new Pen(Color.FromArgb(227, 232, 239)), 0, 65, Width, 65);
+            top.Paint += (s, e) => { using (var pen = new Pen(Color.FromArgb(227, 232, 239))) e.Graphics.DrawLine(pen, 0, 65, Width, 65); };
             Controls.Add(top);
             var logo = new Label
             {
@@ -56,7 +56,7 @@ namespace SuluMigrate
 
             // 卡片1 备份文件
             var card1 = new Panel { Bounds = new Rectangle(20, 82, 840, 150), BackColor = Color.White, Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right };
-            card1.Paint += (s, e) => e.Graphics.DrawRectangle(new Pen(Color.FromArgb(227, 232, 239)), 0, 0, card1.Width - 1, card1.Height - 1);
+            card1.Paint += (s, e) => { using (var pen = new Pen(Color.FromArgb(227, 232, 239))) e.Graphics.DrawRectangle(pen, 0, 0, card1.Width - 1, card1.Height - 1); };
             Controls.Add(card1);
             var h1 = new Label { Text = "① 选择备份", Font = new Font("Microsoft YaHei UI", 10f, FontStyle.Bold), Bounds = new Rectangle(18, 12, 200, 24) };
             card1.Controls.Add(h1);
@@ -91,7 +91,7 @@ namespace SuluMigrate
 
             // 卡片2 连接设置
             var card2 = new Panel { Bounds = new Rectangle(20, 244, 840, 92), BackColor = Color.White, Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right };
-            card2.Paint += (s, e) => e.Graphics.DrawRectangle(new Pen(Color.FromArgb(227, 232, 239)), 0, 0, card2.Width - 1, card2.Height - 1);
+            card2.Paint += (s, e) => { using (var pen = new Pen(Color.FromArgb(227, 232, 239))) e.Graphics.DrawRectangle(pen, 0, 0, card2.Width - 1, card2.Height - 1); };
             Controls.Add(card2);
             var h2 = new Label { Text = "② 连接设置（一般不用改）", Font = new Font("Microsoft YaHei UI", 10f, FontStyle.Bold), Bounds = new Rectangle(18, 8, 300, 22) };
             card2.Controls.Add(h2);
@@ -133,7 +133,7 @@ namespace SuluMigrate
             for (int i = 0; i < 6; i++)
             {
                 var box = new Panel { Bounds = new Rectangle(20 + i * 140, 614, 130, 54), BackColor = Color.White, Anchor = AnchorStyles.Bottom | AnchorStyles.Left };
-                box.Paint += (s, e) => e.Graphics.DrawRectangle(new Pen(Color.FromArgb(227, 232, 239)), 0, 0, box.Width - 1, box.Height - 1);
+                box.Paint += (s, e) => { using (var pen = new Pen(Color.FromArgb(227, 232, 239))) e.Graphics.DrawRectangle(pen, 0, 0, box.Width - 1, box.Height - 1); };
                 Controls.Add(box);
                 var v = new Label { Text = "—", Font = new Font("Microsoft YaHei UI", 14f, FontStyle.Bold), Bounds = new Rectangle(12, 4, 110, 26) };
                 box.Controls.Add(v);
