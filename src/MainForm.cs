@@ -317,11 +317,11 @@ namespace SuluMigrate
                     {
                         SetStatusSafe("① 正在解包速达备份（.SDB）…");
                         AppendLogSafe("检测到速达自有备份格式 .SDB，先解包为标准 SQL 备份…");
-                        string ex = Path.Combine(appDir, "lib", "sdb-extract.ps1");
-                        if (!File.Exists(ex)) throw new Exception("缺少解包组件：" + ex);
+                        string extract = Path.Combine(appDir, "lib", "sdb-extract.ps1");
+                        if (!File.Exists(extract)) throw new Exception("缺少解包组件：" + extract);
                         string extracted = null;
-                        int exit0 = RunProc("powershell.exe",
-                            "-NoProfile -ExecutionPolicy Bypass -File \"" + ex + "\" -SdbFile \"" + bakFile + "\" -OutDir \"" + outDir + "\"",
+                        int extractExit = RunProc("powershell.exe",
+                            "-NoProfile -ExecutionPolicy Bypass -File \"" + extract + "\" -SdbFile \"" + bakFile + "\" -OutDir \"" + outDir + "\"",
                             delegate (string line)
                             {
                                 // Extractor protocol: LOG| lines go to the log, BAK| carries the
@@ -333,7 +333,7 @@ namespace SuluMigrate
                             }, Encoding.UTF8);
                         // A zero exit code is not enough. The run also fails if no BAK| line
                         // arrived.
-                        if (exit0 != 0 || extracted == null) throw new Exception("解包 .SDB 失败，详见日志");
+                        if (extractExit != 0 || extracted == null) throw new Exception("解包 .SDB 失败，详见日志");
                         bakToUse = extracted;
                         AppendLogSafe("解包完成，已得到标准 SQL 备份");
                     }
@@ -347,7 +347,7 @@ namespace SuluMigrate
                     if (bakMode) args += " -BakFile \"" + bakToUse + "\"";
                     else args += " -DbName " + Arg(dbName);
                     string resultJson = null;
-                    int exit = RunProc("powershell.exe", args, delegate (string line)
+                    int restoreExit = RunProc("powershell.exe", args, delegate (string line)
                     {
                         // Restore protocol adds STEP| for status text and TABLE| lines. TABLE|
                         // lines are split on '|', and the third and fourth fields are logged.
@@ -364,7 +364,7 @@ namespace SuluMigrate
                         else if (line.Trim() != "") AppendLogSafe(line);
                     }, Encoding.UTF8);
                     // Both a non-zero exit code and a missing __RESULT__ line count as failure.
-                    if (exit != 0 || resultJson == null) throw new Exception("还原/取数失败，详见日志");
+                    if (restoreExit != 0 || resultJson == null) throw new Exception("还原/取数失败，详见日志");
 
                     // 从 resultJson 里拿到 db 名： {"ok":true,"db":"SD...."}
                     string database = Regex.Match(resultJson, "\"db\":\"([^\"]+)\"").Groups[1].Value;
@@ -378,21 +378,21 @@ namespace SuluMigrate
                     if (!File.Exists(migrate)) throw new Exception("找不到转换核心：" + migrate);
                     string inJson = Path.Combine(outDir, "suda-raw.json");
                     // Without an entered name, the company is named after the restored database.
-                    string company2 = company != "" ? company : "速达迁移-" + database;
-                    string model = "\"" + migrate + "\" --in \"" + inJson + "\" --out \"" + outDir + "\" --company " + Arg(company2);
+                    string migrateCompany = company != "" ? company : "速达迁移-" + database;
+                    string migrateArgs = "\"" + migrate + "\" --in \"" + inJson + "\" --out \"" + outDir + "\" --company " + Arg(migrateCompany);
 
                     // All Node output is kept so the summary lines can be parsed after the process
                     // exits.
                     var migSb = new StringBuilder();
                     string nodeExe = FindNode(appDir);
                     if (nodeExe == null) throw new Exception("缺少 Node 运行时：runtime\\node.exe 不存在，系统里也没找到 node.exe");
-                    int exit2 = RunProc(nodeExe, model,
+                    int migrateExit = RunProc(nodeExe, migrateArgs,
                         delegate (string line)
                         {
                             migSb.AppendLine(line);
                             if (line.Trim() != "") AppendLogSafe(line);
                         }, Encoding.UTF8);
-                    if (exit2 != 0) throw new Exception("生成账套失败，详见日志");
+                    if (migrateExit != 0) throw new Exception("生成账套失败，详见日志");
 
                     // 解析一致性结果 → 显示 KPI
                     string msg = migSb.ToString();
@@ -411,15 +411,15 @@ namespace SuluMigrate
                     }
                     if (mBal.Success)
                     {
-                        double a = double.Parse(mBal.Groups[1].Value), b = double.Parse(mBal.Groups[2].Value);
-                        double c = double.Parse(mBal.Groups[3].Value), d = double.Parse(mBal.Groups[4].Value);
+                        double arSuda = double.Parse(mBal.Groups[1].Value), arSulu = double.Parse(mBal.Groups[2].Value);
+                        double apSuda = double.Parse(mBal.Groups[3].Value), apSulu = double.Parse(mBal.Groups[4].Value);
                         // The difference is new minus old, rounded to cents. With the example
                         // above, payables give -19.99 - (-20) = 0.01.
-                        double diffA = Math.Round(b - a, 2), diffB = Math.Round(d - c, 2);
+                        double diffAr = Math.Round(arSulu - arSuda, 2), diffAp = Math.Round(apSulu - apSuda, 2);
                         // After rounding, any non-zero value is at least 0.01, so 0.004 only
                         // absorbs floating-point residue. "0.##" prints an exact zero as "0".
-                        SetKpiSafe(4, diffA.ToString("0.##"), Math.Abs(diffA) > 0.004);
-                        SetKpiSafe(5, diffB.ToString("0.##"), Math.Abs(diffB) > 0.004);
+                        SetKpiSafe(4, diffAr.ToString("0.##"), Math.Abs(diffAr) > 0.004);
+                        SetKpiSafe(5, diffAp.ToString("0.##"), Math.Abs(diffAp) > 0.004);
                     }
 
                     SetStatusSafe("④ 完成");
@@ -437,7 +437,7 @@ namespace SuluMigrate
                                 "-NoProfile -ExecutionPolicy Bypass -File \"" + drop + "\""
                                 + " -DbName " + Arg(database)
                                 + " -SqlInstance " + Arg(instance) + " -User " + Arg(user) + " -Password " + Arg(pwd),
-                                delegate (string l2) {}, Encoding.UTF8);
+                                delegate (string line) {}, Encoding.UTF8);
                         }
                         catch { }
                     }
