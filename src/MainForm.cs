@@ -156,8 +156,7 @@ namespace SuluMigrate
 
         Label MakeLabel(string text, int x, int y)
         {
-            var l = new Label { Text = text, ForeColor = Color.FromArgb(107, 114, 128), Bounds = new Rectangle(x, y, 108, 18) };
-            return l;
+            return new Label { Text = text, ForeColor = Color.FromArgb(107, 114, 128), Bounds = new Rectangle(x, y, 108, 18) };
         }
         TextBox MakeBox(string text, int x, int y, int w)
         {
@@ -471,7 +470,7 @@ namespace SuluMigrate
             // Posts the action to the UI thread without waiting, in call order. If the window
             // handle does not exist, for example after the form closes, the update is silently
             // dropped.
-            if (IsHandleCreated) BeginInvoke((Delegate)a);
+            if (IsHandleCreated) BeginInvoke(a);
         }
 
         /// <summary>
