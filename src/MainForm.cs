@@ -128,9 +128,9 @@ namespace SuluMigrate
 
             // 结果 KPI
             string[] names = { "商品", "往来单位", "单据", "库存不一致", "应收差额", "应付差额" };
-            kpiTitle = new Label[6];
-            kpiValue = new Label[6];
-            for (int i = 0; i < 6; i++)
+            kpiTitle = new Label[names.Length];
+            kpiValue = new Label[names.Length];
+            for (int i = 0; i < names.Length; i++)
             {
                 var box = new Panel { Bounds = new Rectangle(20 + i * 140, 614, 130, 54), BackColor = Color.White, Anchor = AnchorStyles.Bottom | AnchorStyles.Left };
                 box.Paint += (s, e) => { using (var pen = new Pen(Color.FromArgb(227, 232, 239))) e.Graphics.DrawRectangle(pen, 0, 0, box.Width - 1, box.Height - 1); };
@@ -222,7 +222,7 @@ namespace SuluMigrate
                 using (var fs = File.OpenRead(path))
                 {
                     byte[] head = new byte[16];
-                    int n = fs.Read(head, 0, 16);
+                    int n = fs.Read(head, 0, head.Length);
                     string magic = Encoding.ASCII.GetString(head, 0, n);
                     if (magic.StartsWith("SuperData")) return true;
                 }
@@ -286,7 +286,7 @@ namespace SuluMigrate
             running = true;
             btnRun.Enabled = false; btnPick.Enabled = false; btnOpen.Visible = false;
             log.Clear();
-            for (int i = 0; i < 6; i++) { kpiValue[i].Text = "—"; kpiValue[i].ForeColor = Color.Black; }
+            for (int i = 0; i < kpiValue.Length; i++) { kpiValue[i].Text = "—"; kpiValue[i].ForeColor = Color.Black; }
             bar.MarqueeAnimationSpeed = 30;
 
             // Each run gets its own second-resolution folder under out, so earlier results are not
